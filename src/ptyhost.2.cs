@@ -349,7 +349,7 @@ static class Files {
         }
       } catch {}
     });
-    t.SetApartmentState(ApartmentState.STA);
+    t.TrySetApartmentState(ApartmentState.STA);   // false off Windows, where there is no Shell.Application
     t.Start();
     // The wait for the Shell COM calls is capped at 3 s.
     t.Join(3000);

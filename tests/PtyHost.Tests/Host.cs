@@ -86,7 +86,8 @@ sealed class Host : IDisposable
     }
     public void Dispose()
     {
-        try { if (!Proc.HasExited) { Proc.Kill(); Proc.WaitForExit(5000); } } catch { }
+        // Closing stdin ends a local host's shells with it; a relay's are the daemon's to end.
+        try { Proc.StandardInput.Close(); if (!Proc.WaitForExit(5000)) Proc.Kill(); } catch { }
     }
 
     public static bool Alive(int pid)
