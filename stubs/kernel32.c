@@ -187,7 +187,7 @@ static char **split_command_line(const char *s, int *argc) {
 
 /* The program's file: a path as given, or the first executable match on PATH. */
 static char *find_program(const char *name) {
-  if (strchr(name, '/')) return access(name, X_OK) == 0 ? strdup(name) : NULL;
+  if (strchr(name, '/')) return access(name, F_OK) == 0 ? strdup(name) : NULL;   /* Windows needs no x bit */
   const char *path = getenv("PATH");
   if (!path || !*name) return NULL;
   size_t len = strlen(path) + strlen(name) + 2;
