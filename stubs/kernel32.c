@@ -69,7 +69,8 @@ static void *relay_to_pty(void *arg) {
   Console *c = arg;
   char buf[4096];
   struct pollfd p[2] = { { c->in, POLLIN, 0 }, { c->stop, POLLIN, 0 } };
-  while (poll(p, 2, -1) >= 0 || errno == EINTR) {
+  for (;;) {
+    if (poll(p, 2, -1) < 0) { if (errno == EINTR) continue; break; }
     if (p[1].revents & POLLIN) break;
     ssize_t n = read(c->in, buf, sizeof buf);
     if (n < 0 && errno == EINTR) continue;
@@ -83,7 +84,8 @@ static void *relay_from_pty(void *arg) {
   Console *c = arg;
   char buf[65536];
   struct pollfd p[2] = { { c->master, POLLIN, 0 }, { c->stop, POLLIN, 0 } };
-  while (poll(p, 2, -1) >= 0 || errno == EINTR) {
+  for (;;) {
+    if (poll(p, 2, -1) < 0) { if (errno == EINTR) continue; break; }
     ssize_t n = read(c->master, buf, sizeof buf);
     if (n > 0) { if (!write_all(c->out, buf, n, -1)) break; continue; }
     if (n < 0 && (errno == EAGAIN || errno == EINTR) && !(p[1].revents & POLLIN)) continue;
