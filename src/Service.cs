@@ -25,6 +25,7 @@ internal static class Service
     const int IdleSeconds = 20;   // seconds with no window and no session before exiting
     static readonly List<Ui> windows = new List<Ui>();
     static string stateFile;
+    static Mutex instance;
 
     /// <summary>
     /// Pass a line on to every OTHER connected window.
@@ -173,9 +174,9 @@ internal static class Service
         string tag;
         using (var h = System.Security.Cryptography.SHA1.Create())
             tag = BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(dir.ToLowerInvariant()))).Replace("-", "").Substring(0, 16);
-        // The mutex is never released or disposed; it is held for the life of the process. A
-        // second daemon for the same directory returns here silently.
-        new Mutex(true, "Local\\ObveVex.Terminals." + tag, out first);
+        // The static field holds the mutex for the life of the process, so it is never finalized and
+        // released. A second daemon for the same directory returns here silently.
+        instance = new Mutex(true, "Local\\ObveVex.Terminals." + tag, out first);
         if (!first) return;
 
         // Passing a null handler with false makes this process handle Ctrl+C again, instead of
