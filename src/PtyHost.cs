@@ -363,7 +363,8 @@ internal static class PtyHost
             // ExitCode is already set, so "list" reports exited and the next attach sends "exit"
             // and removes it.
             if (s.Owner == null) return;   // no one attached: a later attach learns from its snapshot
-            lock (Sessions) Sessions.Remove(s.Id);
+            // Checked again: a spawn may have registered a successor under this id since.
+            lock (Sessions) { if (!Sessions.TryGetValue(s.Id, out current) || current != s) return; Sessions.Remove(s.Id); }
             s.Owner.Send("exit", s.Id, code.ToString());
         }
     }
