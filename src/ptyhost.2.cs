@@ -22,6 +22,8 @@ class Session {
   public Ui Owner;
   public int? ExitCode;
   IntPtr hPC, hProcess;
+  // Taken by Kill and by the exit watcher's close, so hProcess is never used once closed.
+  readonly object procLock = new object();
   FileStream input;
   FileStream output;
   int closed;
@@ -72,6 +74,7 @@ class Session {
       if (!ok) {
         int err = Marshal.GetLastWin32Error();
         Native.ClosePseudoConsole(s.hPC);
+        inWrite.Dispose(); outRead.Dispose();
         throw new Exception("CreateProcess failed (" + err + "): " + cmdline);
       }
       s.hProcess = pi.hProcess;
@@ -97,6 +100,7 @@ class Session {
       Native.WaitForSingleObject(hProcess, uint.MaxValue);
       uint code;
       Native.GetExitCodeProcess(hProcess, out code);
+      lock (procLock) { Native.CloseHandle(hProcess); hProcess = IntPtr.Zero; }
       // Closing the pseudo console ends the output pipe, so the reader's Read returns 0. The join
       // waits at most 2 s, so Exited always fires, and output already read is passed on before it.
       ClosePC();
@@ -114,6 +118,7 @@ class Session {
       int n;
       while ((n = output.Read(buf, 0, buf.Length)) > 0) PtyHost.Output(this, buf, n);
     } catch (IOException) { } catch (ObjectDisposedException) { }
+    output.Dispose();
   }
 
   /// <summary>
@@ -165,7 +170,7 @@ class Session {
     long floor = Math.Max(0, total - ring.Length);
     from = (seq < floor || seq > total) ? floor : seq;
     // Never start mid-codepoint: skip UTF-8 continuation bytes.
-    while (from < total && from > floor && ((ring[from % ring.Length] & 0xC0) == 0x80)) from++;
+    while (from < total && ((ring[from % ring.Length] & 0xC0) == 0x80)) from++;
     int n = (int)(total - from), r = ring.Length, o = (int)(from % r);
     var b = new byte[n];
     int a = Math.Min(n, r - o);
@@ -184,7 +189,7 @@ class Session {
       Native.ResizePseudoConsole(hPC, new Native.COORD { X = cols, Y = rows });
   }
   public void Kill() {
-    Native.TerminateProcess(hProcess, 1);
+    lock (procLock) Native.TerminateProcess(hProcess, 1);
     // Closing runs on its own thread so the caller does not wait on it.
     new Thread(ClosePC) { IsBackground = true }.Start();
   }
@@ -344,16 +349,17 @@ static class Files {
             // Windows that are not file folders throw here or give empty paths, and are skipped.
             object self = Call(Call(Call(w, "Document", BindingFlags.GetProperty), "Folder", BindingFlags.GetProperty), "Self", BindingFlags.GetProperty);
             string p = (string)Call(self, "Path", BindingFlags.GetProperty);
-            if (!string.IsNullOrEmpty(p) && Directory.Exists(p)) list.Add(p);
+            if (!string.IsNullOrEmpty(p) && Directory.Exists(p)) lock (list) list.Add(p);
           } catch {}
         }
       } catch {}
     });
     t.TrySetApartmentState(ApartmentState.STA);   // false off Windows, where there is no Shell.Application
     t.Start();
-    // The wait for the Shell COM calls is capped at 3 s.
+    // The wait for the Shell COM calls is capped at 3 s. The thread may still be adding, so the
+    // caller gets a copy.
     t.Join(3000);
-    return list;
+    lock (list) return new List<string>(list);
   }
   static object Call(object o, string name, BindingFlags kind, params object[] args) {
     // InvokeMember gets null rather than an empty array when there are no arguments.
