@@ -152,12 +152,12 @@ internal static class Service
         si.cb = Marshal.SizeOf(typeof(Native.STARTUPINFO));
         Native.PROCESS_INFORMATION pi;
         // Detached, without a console of its own.
-        uint flags = 0x8 | 0x01000000;   // DETACHED_PROCESS | CREATE_BREAKAWAY_FROM_JOB
+        uint flags = Native.DETACHED_PROCESS | Native.CREATE_BREAKAWAY_FROM_JOB;
         // Breakaway is allowed to fail; plain is the fallback.
         bool ok = Native.CreateProcessPlain(null, new StringBuilder(cmd), IntPtr.Zero, IntPtr.Zero,
             false, flags, IntPtr.Zero, Path.GetDirectoryName(exe), ref si, out pi)
             || Native.CreateProcessPlain(null, new StringBuilder(cmd), IntPtr.Zero, IntPtr.Zero,
-            false, 0x8, IntPtr.Zero, Path.GetDirectoryName(exe), ref si, out pi);
+            false, Native.DETACHED_PROCESS, IntPtr.Zero, Path.GetDirectoryName(exe), ref si, out pi);
         if (!ok) return false;
         // Both handles are closed at once. The daemon is never waited on, and it announces itself
         // through host.json.
