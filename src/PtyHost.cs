@@ -266,20 +266,16 @@ internal static class PtyHost
                     foreach (var kv in Sessions)
                         if (kv.Value.ExitCode == null) shells[kv.Key] = kv.Value.Pid;
 
-                string preq = p[1];
-                // The request id is copied into preq so the thread keeps it after the line is done
-                // with.
-                new Thread(() => Reply(from, preq, Procs.Describe(shells)))
+                new Thread(() => Reply(from, p[1], Procs.Describe(shells)))
                     { IsBackground = true }.Start();
                 break;
             }
 
             case "findfile":   // Ctrl+click on a path: find its absolute form
             {
-                string[] args = p;
                 // Fields: base64 path, two numbers, a "1" flag, base64 string. Parse failures
                 // happen on the worker thread, where no error reply is sent.
-                new Thread(() => Reply(from, args[1], Files.Find(Unb64(args[2]), long.Parse(args[3]), long.Parse(args[4]), args[5] == "1", Unb64(args[6]))))
+                new Thread(() => Reply(from, p[1], Files.Find(Unb64(p[2]), long.Parse(p[3]), long.Parse(p[4]), p[5] == "1", Unb64(p[6]))))
                     { IsBackground = true }.Start();
                 break;
             }

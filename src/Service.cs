@@ -186,7 +186,7 @@ internal static class Service
         // A replacement daemon may start while an older copy is still
         // running. Delete the other copies once they are free; a file still
         // locked is retried for a while.
-        string self0 = Assembly.GetExecutingAssembly().Location;
+        string self = Assembly.GetExecutingAssembly().Location;
         new Thread(() =>
         {
             for (int i = 0; i < 15; i++)
@@ -196,7 +196,7 @@ internal static class Service
                 {
                     foreach (string f in Directory.GetFiles(Path.Combine(dir, "host"), "terminals-p*.exe"))
                     {
-                        if (string.Equals(f, self0, StringComparison.OrdinalIgnoreCase)) continue;
+                        if (string.Equals(f, self, StringComparison.OrdinalIgnoreCase)) continue;
                         try { File.Delete(f); } catch { stale = true; }
                     }
                 }
@@ -255,8 +255,7 @@ internal static class Service
             // process exit.
             try { c = listener.AcceptTcpClient(); }
             catch { continue; }
-            TcpClient client = c;
-            new Thread(() => Serve(client, token)) { IsBackground = true }.Start();
+            new Thread(() => Serve(c, token)) { IsBackground = true }.Start();
         }
     }
     static void Serve(TcpClient c, string token)

@@ -51,8 +51,7 @@ class Session {
     int hr = Native.CreatePseudoConsole(new Native.COORD { X = cols, Y = rows }, inRead, outWrite, 0, out s.hPC);
     if (hr != 0) throw new Exception("CreatePseudoConsole failed: 0x" + hr.ToString("X"));
 
-    Native.STARTUPINFOEX si;
-    si = default(Native.STARTUPINFOEX);
+    Native.STARTUPINFOEX si = default(Native.STARTUPINFOEX);
     si.StartupInfo.cb = Marshal.SizeOf(typeof(Native.STARTUPINFOEX));
     si.StartupInfo.dwFlags = Native.STARTF_USESTDHANDLES;
     IntPtr attrSize = IntPtr.Zero;
