@@ -194,7 +194,7 @@ internal static class PtyHost
                 // which terminals exist, whether they have exited and whether
                 // another window owns them. One pass under the sessions lock
                 // so the ids and the owner flags describe the same instant.
-                var j = new System.Text.StringBuilder("{\"mode\":\"" + mode + "\",\"sessions\":{");
+                var j = new StringBuilder("{\"mode\":\"" + mode + "\",\"sessions\":{");
                 lock (Sessions)
                 {
                     bool first = true;

@@ -172,7 +172,7 @@ internal static class Service
         // One daemon per state directory.
         bool first;
         string tag;
-        using (var h = System.Security.Cryptography.SHA1.Create())
+        using (var h = SHA1.Create())
             tag = BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(dir.ToLowerInvariant()))).Replace("-", "").Substring(0, 16);
         // The static field holds the mutex for the life of the process, so it is never finalized and
         // released. A second daemon for the same directory returns here silently.
@@ -214,7 +214,7 @@ internal static class Service
         // A per-instance secret for the loopback handshake: without it any
         // local process could attach to this user's shells.
         byte[] tok = new byte[24];
-        using (var rnd = new System.Security.Cryptography.RNGCryptoServiceProvider())
+        using (var rnd = new RNGCryptoServiceProvider())
             rnd.GetBytes(tok);
         string token = BitConverter.ToString(tok).Replace("-", "").ToLowerInvariant();
         int me = Process.GetCurrentProcess().Id;
