@@ -233,7 +233,7 @@ static class Win {
       Style();
       return hwnd == IntPtr.Zero ? "nowindow" : "ok";
     }
-    string mutexFile = Path.Combine(Path.GetTempPath(), "AgentTerminals." + "instance");
+    string pidFile = Path.Combine(Path.GetTempPath(), "AgentTerminals.instance");
     bool first;
     // The static field holds the owned mutex for the life of the process. Extra sessions return
     // before this and never take it.
@@ -241,7 +241,7 @@ static class Win {
     if (!first) {
       // a second instance must not open another window; raise the existing one and quit
       int prev;
-      if (File.Exists(mutexFile) && int.TryParse(File.ReadAllText(mutexFile), out prev)) {
+      if (File.Exists(pidFile) && int.TryParse(File.ReadAllText(pidFile), out prev)) {
         IntPtr h = Find(prev);
         // 9 restores a minimized window before it is raised.
         if (h != IntPtr.Zero) { if (Native.IsIconic(h)) Native.ShowWindow(h, 9); Native.SetForegroundWindow(h); }
@@ -249,15 +249,15 @@ static class Win {
       return "busy";
     }
     // The first instance records its UI pid so later instances can find its window.
-    File.WriteAllText(mutexFile, uiPid.ToString());
+    File.WriteAllText(pidFile, uiPid.ToString());
     Style();
     return hwnd == IntPtr.Zero ? "nowindow" : "ok";
   }
   static void Style() {
     if (hwnd == IntPtr.Zero) return;
     // Add WS_MINIMIZEBOX | WS_SYSMENU.
-    int ex = Native.GetWindowLong(hwnd, -16);
-    Native.SetWindowLong(hwnd, -16, ex | 0x00020000 | 0x00080000);
+    int style = Native.GetWindowLong(hwnd, -16);
+    Native.SetWindowLong(hwnd, -16, style | 0x00020000 | 0x00080000);
   }
   /// <summary>
   /// Picks the largest visible unowned top-level window of pid, or zero if there is none.
@@ -326,7 +326,7 @@ static class Files {
         if (isDir) { if (Directory.Exists(p)) return p; continue; }
         var fi = new FileInfo(p);
         if (!fi.Exists || fi.Length != size) continue;
-        long m = (long)(fi.LastWriteTimeUtc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+        long m = (long)(fi.LastWriteTimeUtc - DateTime.UnixEpoch).TotalMilliseconds;
         if (mtimeMs <= 0 || Math.Abs(m - mtimeMs) < 2000) return p;
       } catch {}
     }
@@ -338,8 +338,8 @@ static class Files {
     var t = new Thread(delegate() {
       try {
         // Late-bind: avoids adding an interop assembly just for this.
-        Type sl = Type.GetTypeFromProgID("Shell.Application");
-        object shell = Activator.CreateInstance(sl);
+        Type shellType = Type.GetTypeFromProgID("Shell.Application");
+        object shell = Activator.CreateInstance(shellType);
         object wins = Call(shell, "Windows", BindingFlags.InvokeMethod);
         int n = (int)Call(wins, "Count", BindingFlags.GetProperty);
         for (int i = 0; i < n; i++) {
