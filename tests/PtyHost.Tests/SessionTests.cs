@@ -58,7 +58,7 @@ public class SessionTests
         using var h = new Host();
         string gen = h.Spawn("1")[3];
         h.Send("write", "1", B64("echo o''ne\n"));
-        h.WaitText("1", "one\r\n");
+        h.WaitText("1", "one\r\n$ ");
         long seen = h.Data("1").Length;
         // Released, the output is only held for whoever attaches.
         h.Send("release", "1");
@@ -66,14 +66,14 @@ public class SessionTests
         Thread.Sleep(500);
         Assert.Equal(seen, h.Data("1").Length);
 
-        h.Send("attach", "1", gen, seen.ToString());
         int mark = h.Mark;
+        h.Send("attach", "1", gen, seen.ToString());
         Assert.Equal(seen.ToString(), h.Expect("attached", "1")[4]);
         h.WaitText("1", "two\r\n", mark);
         Assert.DoesNotContain("one", h.Text("1", mark));
 
-        h.Send("attach", "1", "other", seen.ToString());
         mark = h.Mark;
+        h.Send("attach", "1", "other", seen.ToString());
         Assert.Equal("0", h.Expect("attached", "1")[4]);
         h.WaitText("1", "one\r\n", mark);
         Assert.Contains("two", h.Text("1", mark));
@@ -105,10 +105,10 @@ public class SessionTests
         using var h = new Host();
         h.Spawn("1");
         h.Send("write", "1", B64("head -c 3000000 /dev/zero | tr '\\0' a; echo $((1+1))DONE\n"));
-        h.WaitText("1", "2DONE");
+        h.WaitText("1", "2DONE\r\n$ ");
         long total = h.Data("1").Length;
-        h.Send("attach", "1", "other", "0");
         int mark = h.Mark;
+        h.Send("attach", "1", "other", "0");
         Assert.Equal((total - 2097152).ToString(), h.Expect("attached", "1")[4]);
         Thread.Sleep(500);
         byte[] back = h.Data("1", mark);
